@@ -15,6 +15,8 @@ namespace SteelPipeWeighingSystem.Models
         Barcode,
         QrCode,
         Line,
-        Image
+        Image,
+        Rectangle,
+        Ellipse
     }
 }

@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Builds and tests the whole solution on a clean Debian machine (run as root).
+# Installs what the tests need: libgdiplus and a CJK font for System.Drawing, CUPS with a PDF
+# printer (the stand-in for the label printer), socat (serial port pairs) and gcc (the pty shim).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+need=()
+for p in libgdiplus fonts-wqy-zenhei cups printer-driver-cups-pdf socat gcc; do
+    dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
+done
+if [ ${#need[@]} -gt 0 ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+
+dotnet build SteelPipeWeighingSystem.sln -nologo -v q
+dotnet test tests/SteelPipeWeighingSystem.Tests --no-build -nologo -v q --logger "console;verbosity=normal"
