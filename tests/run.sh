@@ -15,4 +15,12 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 
 dotnet build SteelPipeWeighingSystem.sln -nologo -v q
-dotnet test tests/SteelPipeWeighingSystem.Tests --no-build -nologo -v q --logger "console;verbosity=normal"
+log=$(mktemp)
+set +e
+dotnet test tests/SteelPipeWeighingSystem.Tests --no-build -nologo -v q --logger "console;verbosity=normal" 2>&1 | tee "$log"
+rc=${PIPESTATUS[0]}
+set -e
+passed=$(grep -oP '^\s*Passed:\s*\K\d+' "$log" | tail -1)
+failed=$(grep -oP '^\s*Failed:\s*\K\d+' "$log" | tail -1)
+echo "${passed:-0} passed, ${failed:-0} failed"
+exit "$rc"
