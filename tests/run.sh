@@ -20,7 +20,7 @@ set +e
 dotnet test tests/SteelPipeWeighingSystem.Tests --no-build -nologo -v q --logger "console;verbosity=normal" 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
 set -e
-passed=$(grep -oP '^\s*Passed:\s*\K\d+' "$log" | tail -1)
-failed=$(grep -oP '^\s*Failed:\s*\K\d+' "$log" | tail -1)
+passed=$(grep -oP '^\s*Passed:\s*\K\d+' "$log" | tail -1 || true)
+failed=$(grep -oP '^\s*Failed:\s*\K\d+' "$log" | tail -1 || true)
 echo "${passed:-0} passed, ${failed:-0} failed"
 exit "$rc"
