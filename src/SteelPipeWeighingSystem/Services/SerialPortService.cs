@@ -118,8 +118,8 @@ namespace SteelPipeWeighingSystem.Services
                     DataBits = Channel.DataBits,
                     StopBits = Channel.StopBits switch
                     {
-                        1 => StopBits.Two,
-                        2 => StopBits.OnePointFive,
+                        1 => StopBits.OnePointFive,
+                        2 => StopBits.Two,
                         _ => StopBits.One
                     },
                     Parity = Channel.Parity switch
