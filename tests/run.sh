@@ -15,9 +15,11 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 
 dotnet build SteelPipeWeighingSystem.sln -nologo -v q
+# The pty shim (stubs/ptyshim) lets the serial-scale test open a socat pty with DTR/RTS on.
+gcc -shared -fPIC -O2 -o stubs/ptyshim/ptyshim.so stubs/ptyshim/ptyshim.c -ldl
 log=$(mktemp)
 set +e
-dotnet test tests/SteelPipeWeighingSystem.Tests --no-build -nologo -v q --logger "console;verbosity=normal" 2>&1 | tee "$log"
+LD_PRELOAD="$PWD/stubs/ptyshim/ptyshim.so" dotnet test tests/SteelPipeWeighingSystem.Tests --no-build -nologo -v q --logger "console;verbosity=normal" 2>&1 | tee "$log"
 rc=${PIPESTATUS[0]}
 set -e
 passed=$(grep -oP '^\s*Passed:\s*\K\d+' "$log" | tail -1 || true)
