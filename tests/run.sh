@@ -14,6 +14,13 @@ if [ ${#need[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 
+# The label printer stand-in: a CUPS PDF printer named PDF, made the default printer. cups-pdf
+# writes the jobs to the Out folder of /etc/cups/cups-pdf.conf (root's ~/PDF by default).
+lpstat -r 2>/dev/null | grep -q "is running" || cupsd
+for _ in $(seq 50); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.2; done
+lpstat -v PDF >/dev/null 2>&1 || lpadmin -p PDF -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd -E
+lpadmin -d PDF
+
 dotnet build SteelPipeWeighingSystem.sln -nologo -v q
 log=$(mktemp)
 set +e
