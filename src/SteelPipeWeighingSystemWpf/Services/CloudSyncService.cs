@@ -1,0 +1,40 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Threading.Tasks;
+using SteelPipeWeighingSystem.Data;
+using SteelPipeWeighingSystem.Models;
+
+namespace SteelPipeWeighingSystemWpf.Services
+{
+    /// <summary>把保存好的称重记录推送到远端服务器（&lt;远端地址&gt;/sync.php）。</summary>
+    public static class CloudSyncService
+    {
+        /// <summary>
+        /// 后台以 JSON POST 记录；失败不抛出，done（可为空）收到是否成功。
+        /// </summary>
+        public static void PushRecord(SteelPipeRecord record, Action<bool>? done)
+        {
+            Task.Run(async () =>
+            {
+                bool ok = false;
+                try
+                {
+                    // 远端地址取自 settings.json（与关于页相同的读法与默认值）
+                    SystemSettings settings = new SettingsManager("settings.json").Load();
+                    string server = string.IsNullOrWhiteSpace(settings.UpdateServerUrl)
+                        ? "http://203.0.113.10:8081/" : settings.UpdateServerUrl;
+                    string url = server.Trim().TrimEnd('/') + "/sync.php";
+
+                    string json = JsonSerializer.Serialize(record);
+                    using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+                    using var resp = await http.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json")).ConfigureAwait(false);
+                    ok = resp.IsSuccessStatusCode;
+                }
+                catch { /* 推送失败不影响称重流程 */ }
+                try { done?.Invoke(ok); } catch { }
+            });
+        }
+    }
+}
