@@ -57,6 +57,20 @@ public partial class SettingsPage : UserControl
         ScaleChannelsList.IsEnabled = false;
     }
 
+    /// <summary>
+    /// 递归列出 parent 下所有 T 类型的控件。页面在构造时还未显示，视觉树尚空，
+    /// 未选中选项卡的内容也不在视觉树里，所以沿逻辑树（XAML 中声明的控件）查找。
+    /// </summary>
+    private static IEnumerable<T> FindVisualChildren<T>(DependencyObject parent) where T : DependencyObject
+    {
+        foreach (var child in LogicalTreeHelper.GetChildren(parent))
+        {
+            if (child is not DependencyObject d) continue;
+            if (d is T t) yield return t;
+            foreach (var c in FindVisualChildren<T>(d)) yield return c;
+        }
+    }
+
     public void Reload() => LoadSettings();
 
     private void RefreshPorts()
@@ -117,6 +131,7 @@ public partial class SettingsPage : UserControl
         UpdateQrPanelVisibility();
 
         TxtUpdateUrl.Text = string.IsNullOrWhiteSpace(_settings.UpdateServerUrl) ? "http://203.0.113.10:8081/" : _settings.UpdateServerUrl;
+        ChkAutoCheckUpdate.IsChecked = _settings.AutoCheckUpdate;
         TxtUpdateStatus.Text = "";
 
         // 在线授权：普通用户只读
@@ -403,8 +418,11 @@ public partial class SettingsPage : UserControl
             LanguageManager.Instance.GetString("Common_ResetDefault"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
+        // 默认值写回各页面共用的设置对象，界面据此刷新
         var defaults = new SystemSettings();
-        _settingsMgr.Save(defaults);
+        foreach (var p in typeof(SystemSettings).GetProperties())
+            if (p.CanWrite) p.SetValue(_settings, p.GetValue(defaults));
+        _settingsMgr.Save(_settings);
         LoadSettings();
         TxtActionStatus.Text = LanguageManager.Instance.GetString("St_DefaultsRestored");
     }
@@ -466,6 +484,7 @@ public partial class SettingsPage : UserControl
             _settings.QrLookupMode = RadPublicUrl.IsChecked == true ? 1 : 0;
             _settings.LookupPort = int.TryParse(TxtLookupPort.Text, out var lp) ? Math.Clamp(lp, 1024, 65535) : 8088;
             _settings.UpdateServerUrl = string.IsNullOrWhiteSpace(TxtUpdateUrl.Text) ? "http://203.0.113.10:8081/" : TxtUpdateUrl.Text.Trim();
+            _settings.AutoCheckUpdate = ChkAutoCheckUpdate.IsChecked == true;
             _settings.OnlineLicenseUrl = string.IsNullOrWhiteSpace(TxtOnlineLicenseUrl.Text) ? "http://203.0.113.10:8081/license.php" : TxtOnlineLicenseUrl.Text.Trim();
 
             // 数据库连接设置
