@@ -43,15 +43,15 @@ namespace SteelPipeWeighingSystemWpf.Pages
             var from = dpFrom.SelectedDate ?? DateTime.Today.AddYears(-1);
             var to = dpTo.SelectedDate ?? DateTime.Today;
             _records = db.QueryRecords(
-                string.IsNullOrWhiteSpace(txtBatch.Text) ? null : txtBatch.Text.Trim(),
                 string.IsNullOrWhiteSpace(txtProduct.Text) ? null : txtProduct.Text.Trim(),
-                from, to, maxRows: 200000);
+                string.IsNullOrWhiteSpace(txtBatch.Text) ? null : txtBatch.Text.Trim(),
+                from, to, limit: 200000);
             // Clearing the source first makes the grid drop its old view even if the same list
             // reference comes back.
             dgRecords.ItemsSource = null;
             dgRecords.ItemsSource = _records;
-            // A result that reaches maxRows is taken as cut off, so exactly 200000 rows shows the
-            // limit message. Keep this number equal to maxRows above.
+            // A result that reaches limit is taken as cut off, so exactly 200000 rows shows the
+            // limit message. Keep this number equal to limit above.
             txtCount.Text = _records.Count >= 200000 ? LanguageManager.Instance.GetString("Msg_QueryLimit") : LanguageManager.Instance.F("Fmt_RecordCount", _records.Count);
             // Totals are filtered by date range only, not by batch or product text, so they can
             // differ from the grid's row count.

@@ -388,7 +388,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
             DpDate.SelectedDate = DateTime.Today;
 
             // 打印模式 / 自动保存复选框与设置同步
-            TglPrintMode.IsChecked = (_settings.PrintMode == 0);
+            TglPrintMode.IsChecked = (_settings.PrintMode == 1);
             TglAutoSave.IsChecked = _settings.AutoSaveRecord;
 
             // 批次/流水号已有内容则不再覆盖
@@ -1119,8 +1119,8 @@ namespace SteelPipeWeighingSystemWpf.Pages
 
         private void OnPrintModeChanged(object s, RoutedEventArgs e)
         {
-            // Checked stores 0 (automatic printing), unchecked stores 1.
-            _settings.PrintMode = !TglPrintMode.IsChecked.GetValueOrDefault() ? 1 : 0;
+            // Checked stores 1 (automatic printing), unchecked stores 0 (manual).
+            _settings.PrintMode = TglPrintMode.IsChecked.GetValueOrDefault() ? 1 : 0;
             _settingsMgr.Save(_settings);
         }
 
