@@ -243,6 +243,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
                 // before Reload rebuilds the canvas.
                 _template = loaded;
                 _selectedField = null;
+                _multiSelection.Clear();
                 Reload();
                 StatusText.Text = LanguageManager.Instance.F("Fmt_TplLoaded", _template.Name);
             }
@@ -262,6 +263,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
                       OverlayMode = false
                   };
             _selectedField = null;
+            _multiSelection.Clear();
             Reload();
         }
 
@@ -516,9 +518,8 @@ namespace SteelPipeWeighingSystemWpf.Pages
                 bool changed = false;
                 if (_resizeSnapshot != null && _resizeSnapshot.Count > 0)
                 {
-                    var before = _resizeSnapshot[0];
-                    changed = System.Math.Abs(field.X - before.X) > 0.05 || System.Math.Abs(field.Y - before.Y) > 0.05
-                                                               || System.Math.Abs(field.Width - before.Width) > 0.05 || System.Math.Abs(field.Height - before.Height) > 0.05;
+                    changed = System.Math.Abs(field.X - _resizeStartX) > 0.05 || System.Math.Abs(field.Y - _resizeStartY) > 0.05
+                                                               || System.Math.Abs(field.Width - _resizeStartWidth) > 0.05 || System.Math.Abs(field.Height - _resizeStartHeight) > 0.05;
                 }
 
                 // A resize pushes its pre-drag snapshot straight onto the undo stack, bypassing
@@ -2012,6 +2013,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
             // which is why the selection is dropped.
             _template.Fields = snapshot;
             _selectedField = null;
+            _multiSelection.Clear();
             RebuildFieldBorders();
             UpdateFieldBorders();
             UpdatePanelVisibility();

@@ -353,6 +353,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
         public void ReloadSettings()
         {
             LoadEditFieldsDefault();
+            ApplyCurrentUser();
             EnsureCurrentScaleChannel();
             ConnectScale();
             RefreshAllConnectionStatus();
