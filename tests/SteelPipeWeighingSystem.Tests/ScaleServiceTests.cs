@@ -51,7 +51,7 @@ public class ScaleServiceTests
         send("US,GS,+00120.0kg\r\n" + Frame);
         Assert.Equal(120.0m, ev.Next().Weight);
         Assert.Equal(123.5m, ev.Next().Weight);
-        Thread.Sleep(900);
+        Thread.Sleep(1900);
         Assert.Equal(1, ev.StableCount);
     }
 
@@ -60,7 +60,7 @@ public class ScaleServiceTests
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var ch = new ScaleChannel { Name = "2号秤", ChannelType = "Tcp", Host = "127.0.0.1", TcpPort = ((IPEndPoint)listener.LocalEndpoint).Port, StableDelayMs = 500 };
+        var ch = new ScaleChannel { Name = "2号秤", ChannelType = "Tcp", Host = "127.0.0.1", TcpPort = ((IPEndPoint)listener.LocalEndpoint).Port, StableDelayMs = 1500 };
         using var svc = new TcpScaleService(ch);
         var ev = new Events(svc);
         try
@@ -99,7 +99,7 @@ public class ScaleServiceTests
         try
         {
             for (int i = 0; i < 100 && !(File.Exists(a) && File.Exists(b)); i++) Thread.Sleep(50);
-            var ch = new ScaleChannel { Name = "1号秤", PortName = b, StableDelayMs = 500 };
+            var ch = new ScaleChannel { Name = "1号秤", PortName = b, StableDelayMs = 1500 };
             using var svc = new SerialPortService(ch);
             var ev = new Events(svc);
             Assert.True(svc.Open(), "open failed (is LD_PRELOAD=stubs/ptyshim/ptyshim.so set? run tests/run.sh): " + string.Join(";", ev.Errors));

@@ -70,11 +70,11 @@ namespace SteelPipeWeighingSystem.Models
         public float PrintOffsetY { get; set; } = 0f;
 
         public string QrCodeUrlPrefix { get; set; } = "http://203.0.113.10:8081/query.php?code=";
-        public int QrCodeRule { get; set; } = 4; // 4 = 6位全码(年月日+3位流水)
-        public int QrLookupMode { get; set; } = 1; // 0=远程主机(HTTP) 1=本地扫描服务
+        public int QrCodeRule { get; set; } = 4; // 0=流水号 1=批次号+流水号 2=随机码 3=完整信息 4=查询链接
+        public int QrLookupMode { get; set; } = 1; // 0=局域网查询(本机扫描服务) 1=公网地址(URL前缀)
         public int LookupPort { get; set; } = 8088;
 
-        public int BarcodeRule { get; set; } = 2; // 0=本地自增, 1=日期+批次, 2=年月日顺序, 3=UUID
+        public int BarcodeRule { get; set; } = 2; // 0=流水号, 1=批次号+流水号, 2=产品+批次号
 
         public string CompanyName { get; set; } = "钢管桥梁专业生产厂家";
         public string Manufacturer { get; set; } = "示例制造有限公司";
