@@ -65,13 +65,10 @@ public class LanguageManagerTests : IDisposable
     [Fact]
     public void EveryKeyTheCodeLooksUp_IsInBothLanguageFiles()
     {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "SteelPipeWeighingSystem.sln"))) dir = dir.Parent;
-        Assert.NotNull(dir);
 
         var lookup = new Regex(@"(?:\bGetString|\bF)\(\s*""([^""]+)""");
         var keys = new SortedSet<string>();
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(dir!.FullName, "src"), "*.cs", SearchOption.AllDirectories))
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(TempDb.RepoRoot(), "src"), "*.cs", SearchOption.AllDirectories))
         {
             if (file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}") || file.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}")) continue;
             foreach (var line in File.ReadLines(file))

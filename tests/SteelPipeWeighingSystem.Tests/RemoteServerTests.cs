@@ -21,9 +21,7 @@ public sealed class RemoteServerFixture : IDisposable
 
     public RemoteServerFixture()
     {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "SteelPipeWeighingSystem.sln"))) d = d.Parent!;
-        Root = d.FullName;
+        Root = TempDb.RepoRoot();
         // 与测试相同的构建配置（bin/<配置>/<框架>/）
         string config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         string dll = Path.Combine(Root, "stubs", "RemoteServer", "bin", config, "net10.0", "RemoteServer.dll");

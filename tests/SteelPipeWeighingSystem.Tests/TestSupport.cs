@@ -26,6 +26,14 @@ public sealed class TempDb : IDisposable
         return port;
     }
 
+    /// <summary>The repository root: the folder above the test output that holds SteelPipeWeighingSystem.sln.</summary>
+    public static string RepoRoot()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d.FullName, "SteelPipeWeighingSystem.sln"))) d = d.Parent!;
+        return d.FullName;
+    }
+
     /// <summary>Waits for a task, failing the test after a timeout.</summary>
     public static T Wait<T>(Task<T> task, int ms = 5000)
     {
