@@ -8,6 +8,7 @@ using SteelPipeWeighingSystem.Models;
 using SteelPipeWeighingSystem.Services;
 using SteelPipeWeighingSystemWpf.Controls;
 using SteelPipeWeighingSystemWpf.Pages;
+using SteelPipeWeighingSystemWpf.Services;
 
 namespace SteelPipeWeighingSystemWpf.Windows
 {
@@ -329,6 +330,28 @@ namespace SteelPipeWeighingSystemWpf.Windows
             try { System.Windows.Application.Current.Shutdown(); } catch { }
             base.OnClosed(e);
         }
+        /// <summary>
+        /// Window content is set once, so this runs once, after the main window is first on screen.
+        /// </summary>
+        protected override void OnContentRendered(EventArgs e)
+        {
+            base.OnContentRendered(e);
+            if (_settings.AutoCheckUpdate) _ = CheckUpdateAtStartupAsync();
+        }
+
+        // 启动时自动检查更新：服务器不可达或已是最新版本时静默
+        private async Task CheckUpdateAtStartupAsync()
+        {
+            var lang = LanguageManager.Instance;
+            string server = string.IsNullOrWhiteSpace(_settings.UpdateServerUrl) ? "http://203.0.113.10:8081/" : _settings.UpdateServerUrl;
+            var info = await Task.Run(() => UpdateService.FetchUpdateInfo(server));
+            if (info == null || !UpdateService.IsNewerThanCurrent(info)) return;
+            if (MessageBox.Show(lang.F("Fmt_UpdateFound", info.CurrentVersion, info.Notes ?? ""), lang.GetString("Update_Title"),
+                    MessageBoxButton.YesNo, MessageBoxImage.Information) != MessageBoxResult.Yes) return;
+            bool ok = await Task.Run(() => UpdateService.DownloadAndLaunch(string.IsNullOrWhiteSpace(info.UpdateUrl) ? info.PortableUrl : info.UpdateUrl));
+            if (!ok) MessageBox.Show(lang.GetString("Update_DownloadFail"), lang.GetString("Update_Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
         private void SignalStartupReady()
         {
             // TrySetResult completes the task on the first load and ignores every later call.
