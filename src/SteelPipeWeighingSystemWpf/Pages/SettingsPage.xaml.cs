@@ -97,8 +97,6 @@ public partial class SettingsPage : UserControl
         RefreshChannelList();
 
         // 测量限制 + 单号格式
-        TxtWeightPattern.Text = _settings.WeightParsePattern;
-        TxtStableDelay.Text = _settings.StableDelayMs.ToString();
         TxtMinWeight.Text = _settings.MinWeight > 0 ? _settings.MinWeight.ToString("0.#") : "0";
         TxtMaxWeight.Text = _settings.MaxWeight > 0 ? _settings.MaxWeight.ToString("0.#") : "0";
         TxtBatchFormat.Text = string.IsNullOrWhiteSpace(_settings.BatchNoFormat) ? "{yyyyMMdd}{seq:4}" : _settings.BatchNoFormat;
@@ -425,6 +423,7 @@ public partial class SettingsPage : UserControl
         _settingsMgr.Save(_settings);
         LoadSettings();
         TxtActionStatus.Text = LanguageManager.Instance.GetString("St_DefaultsRestored");
+        SettingsSaved?.Invoke();
     }
 
     /// <summary>把 UI 控件值回写到当前选中通道，并将其设为当前通道。</summary>

@@ -1718,7 +1718,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
             if (color.R == 0 && color.G == 0 && color.B == 0) return 0;
             if (color.R > 200 && color.G < 60 && color.B < 60) return 1;
             if (color.B > 200 && color.R < 60) return 2;
-            if (color.G > 150 && color.R < 100) return 3;
+            if (color.G >= 128 && color.R < 100) return 3;
             if (color.R > 200 && color.G > 120 && color.B < 60) return 4;
             if (color.R > 240 && color.G > 240 && color.B > 240) return 5;
             return 0;

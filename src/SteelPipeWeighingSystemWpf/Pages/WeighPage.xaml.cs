@@ -1085,7 +1085,8 @@ namespace SteelPipeWeighingSystemWpf.Pages
             // Skipped while loading, so filling the box does not overwrite LastInspector.
             if (!_isLoadingEditFields)
             {
-                string name = GetText(CmbInspector);
+                // Text is not yet updated during SelectionChanged, so the picked item comes first.
+                string name = (CmbInspector.SelectedItem as InspectorInfo)?.Name ?? GetText(CmbInspector);
                 if (!string.IsNullOrEmpty(name) && name != _settings.LastInspector)
                 {
                     _settings.LastInspector = name;
