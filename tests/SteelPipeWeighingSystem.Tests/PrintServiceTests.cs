@@ -115,24 +115,35 @@ public class PrintServiceTests
     }
 
     [Fact]
-    public void RenderLabel_DrawsImageFromSavedImageData_AndNothingForAMissingImage()
+    public void RenderLabel_DrawsTheImageFileElseSavedImageData_OverItsBackground_AndNothingForAMissingImage()
     {
         var dir = Directory.CreateTempSubdirectory();
         try
         {
-            var png = Path.Combine(dir.FullName, "logo.png");
-            using (var img = new Bitmap(40, 20))
+            // A 40 x 20 px picture: left half `left`, right half `right`.
+            string Png(string name, Color left, Color right)
             {
-                using (var g = Graphics.FromImage(img)) g.Clear(Color.Red);
-                img.Save(png);
+                var path = Path.Combine(dir.FullName, name);
+                using var img = new Bitmap(40, 20);
+                using (var g = Graphics.FromImage(img)) { g.Clear(right); using var b = new SolidBrush(left); g.FillRectangle(b, 0, 0, 20, 20); }
+                img.Save(path);
+                return path;
             }
             var t = new LabelTemplate { LabelWidth = 50, LabelHeight = 20, PrintBorder = false };
-            t.Fields.Add(new LabelField { Name = "Logo", FieldType = LabelFieldType.Image, ImagePath = png, X = 2, Y = 2, Width = 20, Height = 10 });
+            t.Fields.Add(new LabelField { Name = "Logo", FieldType = LabelFieldType.Image, ImagePath = Png("logo.png", Color.Red, Color.Red), X = 2, Y = 2, Width = 20, Height = 10 });
             t.Fields.Add(new LabelField { Name = "Gone", FieldType = LabelFieldType.Image, ImagePath = Path.Combine(dir.FullName, "none.png"), X = 25, Y = 2, Width = 20, Height = 10, StrokeWidth = 0.5f });
-            // Saved the way the designer saves it; the file is gone afterwards.
+            t.Fields.Add(new LabelField { Name = "Half", FieldType = LabelFieldType.Image, ImagePath = Png("half.png", Color.Lime, Color.Transparent), X = 2, Y = 13, Width = 20, Height = 5, BackTransparent = false, BackColor = Color.Yellow.ToArgb() });
+            // Saved the way the designer saves it (ImageData now holds the red picture); then another picture is picked.
             t = TemplateSerializer.Deserialize(TemplateSerializer.Serialize(t))!;
-            File.Delete(png);
+            t.Fields[0].ImagePath = Png("blue.png", Color.Blue, Color.Blue);
             var ps = new PrintService(t, Record(), new SystemSettings());
+            using (var picked = ps.RenderLabel(4f))
+            {
+                Assert.Equal(Color.Blue.ToArgb(), picked.GetPixel(48, 28).ToArgb());
+                Assert.Equal(Color.Lime.ToArgb(), picked.GetPixel(20, 60).ToArgb());
+                Assert.Equal(Color.Yellow.ToArgb(), picked.GetPixel(80, 60).ToArgb());
+            }
+            File.Delete(t.Fields[0].ImagePath);
             using var bmp = ps.RenderLabel(4f);
 
             Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(48, 28).ToArgb());
@@ -239,11 +250,12 @@ public class PrintServiceTests
     }
 
     [Fact]
-    public void Print_ToAnUnknownPrinter_ReturnsFalse()
+    public void Print_ToAPrinterThatIsNotInstalled_PrintsToTheDefaultPdfPrinter()
     {
         var settings = new SystemSettings { PrinterName = "NoSuchLabelPrinter" };
-        Assert.False(new PrintService(LabelTemplate.CreateDefault(), Record(), settings).Print(1));
-        Assert.False(new PrintService(LabelTemplate.CreateDefault(), Record(), settings).PrintCalibrationPage(1));
+        var before = Pdfs();
+        Assert.True(new PrintService(LabelTemplate.CreateDefault(), Record(), settings).Print(1));
+        Assert.Single(WaitForPages(before));
     }
 
     [Fact]

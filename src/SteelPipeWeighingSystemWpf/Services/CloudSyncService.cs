@@ -13,16 +13,17 @@ namespace SteelPipeWeighingSystemWpf.Services
     {
         /// <summary>
         /// 后台以 JSON POST 记录；失败不抛出，done（可为空）收到是否成功。
+        /// settings.json 在调用线程上读取（称重页在 UI 线程保存它），只有 POST 在后台。
         /// </summary>
         public static void PushRecord(SteelPipeRecord record, Action<bool>? done)
         {
+            // 远端地址取自 settings.json（与关于页相同的读法与默认值）
+            SystemSettings settings = new SettingsManager("settings.json").Load();
             Task.Run(async () =>
             {
                 bool ok = false;
                 try
                 {
-                    // 远端地址取自 settings.json（与关于页相同的读法与默认值）
-                    SystemSettings settings = new SettingsManager("settings.json").Load();
                     string server = string.IsNullOrWhiteSpace(settings.UpdateServerUrl)
                         ? "http://203.0.113.10:8081/" : settings.UpdateServerUrl;
                     string url = server.Trim().TrimEnd('/') + "/sync.php";
