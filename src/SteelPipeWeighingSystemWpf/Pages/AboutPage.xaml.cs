@@ -219,22 +219,10 @@ namespace SteelPipeWeighingSystemWpf.Pages
             }
         }
 
-        /// <summary>更新服务器地址（取自系统设置，默认值兜底）</summary>
-        private static string LoadUpdateServerUrl()
-        {
-            try
-            {
-                SystemSettings settings = new SettingsManager("settings.json").Load();
-                return string.IsNullOrWhiteSpace(settings.UpdateServerUrl)
-                    ? "http://203.0.113.10:8081/" : settings.UpdateServerUrl;
-            }
-            catch { return "http://203.0.113.10:8081/"; }
-        }
-
         /// <summary>检查更新：拉取版本文件并比较</summary>
         private async void CheckUpdateClick(object sender, RoutedEventArgs e)
         {
-            string server = LoadUpdateServerUrl();
+            string server = UpdateService.LoadUpdateServerUrl();
             BtnCheckUpdate.IsEnabled = false;
             BtnDownload.Visibility = Visibility.Collapsed;
             _updateInfo = null;

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using SteelPipeWeighingSystem.Data;
 using SteelPipeWeighingSystem.Models;
 
 namespace SteelPipeWeighingSystemWpf.Services
@@ -18,14 +17,12 @@ namespace SteelPipeWeighingSystemWpf.Services
         public static void PushRecord(SteelPipeRecord record, Action<bool>? done)
         {
             // 远端地址取自 settings.json（与关于页相同的读法与默认值）
-            SystemSettings settings = new SettingsManager("settings.json").Load();
+            string server = UpdateService.LoadUpdateServerUrl();
             Task.Run(async () =>
             {
                 bool ok = false;
                 try
                 {
-                    string server = string.IsNullOrWhiteSpace(settings.UpdateServerUrl)
-                        ? "http://203.0.113.10:8081/" : settings.UpdateServerUrl;
                     string url = server.Trim().TrimEnd('/') + "/sync.php";
 
                     string json = JsonSerializer.Serialize(record);

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
+using SteelPipeWeighingSystem.Data;
+using SteelPipeWeighingSystem.Models;
 
 namespace SteelPipeWeighingSystemWpf.Services
 {
@@ -14,6 +16,18 @@ namespace SteelPipeWeighingSystemWpf.Services
     {
         /// <summary>最近一次失败的原因（成功时为空）</summary>
         public static string LastError { get; private set; } = "";
+
+        /// <summary>更新服务器地址（取自系统设置，默认值兜底）</summary>
+        public static string LoadUpdateServerUrl()
+        {
+            try
+            {
+                SystemSettings settings = new SettingsManager("settings.json").Load();
+                return string.IsNullOrWhiteSpace(settings.UpdateServerUrl)
+                    ? "http://203.0.113.10:8081/" : settings.UpdateServerUrl;
+            }
+            catch { return "http://203.0.113.10:8081/"; }
+        }
 
         /// <summary>拉取版本文件；任何失败返回 null 并设置 LastError。</summary>
         public static UpdateInfo? FetchUpdateInfo(string server)
