@@ -30,7 +30,7 @@ namespace SteelPipeWeighingSystemWpf
             {
                 LogUnhandled("DispatcherUnhandledException", ex.Exception);
                 MessageBox.Show(
-                    LanguageManager.Instance.GetString("Common_Error_Fatal", "程序异常:\n{0}")
+                    LanguageManager.Instance.GetString("Common_Error_Fatal", "程序异常:")
                     + "\n" + ex.Exception.Message,
                     LanguageManager.Instance.GetString("Common_Error",
                         LanguageManager.Instance.GetString("Common_Error", null)),

@@ -64,9 +64,9 @@ public static class Program
                 string settingsPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json");
                 var sm = new SteelPipeWeighingSystem.Data.SettingsManager(settingsPath);
                 var st = sm.Load();
-                // The lookup service uses the provider and connection from settings, not the local
-                // database the login window uses.
-                var dbForLookup = new DatabaseHelper(dbPath, st.DatabaseProvider, st.SqlServerConnection);
+                // The lookup service uses the database file, provider and connection from settings,
+                // as the main window does, not the local database the login window uses.
+                var dbForLookup = new DatabaseHelper(st.DbPath, st.DatabaseProvider, st.SqlServerConnection);
                 SteelPipeWeighingSystem.Services.LookupServer.Start(dbForLookup, st.LookupPort);
                 // Any failure here is swallowed, so startup carries on without the lookup service
                 // or logging.

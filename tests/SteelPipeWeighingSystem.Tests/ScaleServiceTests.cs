@@ -70,6 +70,12 @@ public class ScaleServiceTests
             var stream = client.GetStream();
             AssertWeights(ev, s => { stream.Write(Encoding.ASCII.GetBytes(s)); Thread.Sleep(30); });
             Assert.True(svc.IsOpen);
+            // 重连：旧读取循环退出时不得关掉新连接
+            Assert.True(svc.Open());
+            using var again = TempDb.Wait(listener.AcceptTcpClientAsync());
+            again.GetStream().Write(Encoding.ASCII.GetBytes(Frame));
+            Assert.Equal(123.5m, ev.Next().Weight);
+            Assert.True(svc.IsOpen);
         }
         finally { listener.Stop(); }
     }

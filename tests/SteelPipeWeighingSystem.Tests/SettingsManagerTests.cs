@@ -26,12 +26,12 @@ public class SettingsManagerTests : IDisposable
     }
 
     [Fact]
-    public void DamagedFile_GivesDefaults()
+    public void DamagedFile_GivesDefaults_AndIsLeftForTheUserToMend()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(PathOf)!);
         File.WriteAllText(PathOf, "{ \"LookupPort\": 9100, ");
         Assert.Equal(8088, new SettingsManager(PathOf).Load().LookupPort);
-        Assert.Equal(8088, new SettingsManager(PathOf).Load().LookupPort); // 已被默认值覆盖
+        Assert.Equal("{ \"LookupPort\": 9100, ", File.ReadAllText(PathOf)); // 未被默认值覆盖
     }
 
     [Fact]

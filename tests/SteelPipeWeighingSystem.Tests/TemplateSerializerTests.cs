@@ -9,7 +9,7 @@ namespace SteelPipeWeighingSystem.Tests;
 public class TemplateSerializerTests
 {
     [Fact]
-    public void RoundTrip_TurnsImageFileIntoImageData()
+    public void RoundTrip_TurnsImageFileIntoImageData_AndKeepsSavedDataWhenTheFileIsMissing()
     {
         string dir = Directory.CreateTempSubdirectory("spws-tpl-").FullName;
         try
@@ -36,7 +36,7 @@ public class TemplateSerializerTests
                 Assert.Equal(new Size(256, 128), img.Size);
                 Assert.Equal(ImageFormat.Png.Guid, img.RawFormat.Guid);
             }
-            Assert.Equal("", back.Fields.Single(f => f.Name == "Missing").ImageData);
+            Assert.Equal("old", back.Fields.Single(f => f.Name == "Missing").ImageData); // 别的机器上带来的图片数据不丢
         }
         finally { Directory.Delete(dir, true); }
     }

@@ -606,7 +606,8 @@ DECLARE @n INT;
 UPDATE ScaleNumbering SET @n = BatchSeq = BatchSeq + 1 WHERE NumDate = @d;
 IF @n IS NULL BEGIN
   SELECT @n = ISNULL(MAX(CAST(SUBSTRING(BatchNo, 9, 4) AS INT)), 0) + 1 FROM SteelPipeRecords WHERE BatchNo LIKE @d + '%';
-  INSERT INTO ScaleNumbering (NumDate, BatchSeq, SerialSeq) VALUES (@d, @n, 0);
+  INSERT INTO ScaleNumbering (NumDate, BatchSeq, SerialSeq)
+  SELECT @d, @n, ISNULL(MAX(CAST(SUBSTRING(SerialNo, 15, 4) AS INT)), 0) FROM SteelPipeRecords WHERE SerialNo LIKE @d + '%';
 END
 SELECT @n AS BatchSeq";
                         AddParam(cmd, "@d", yyyyMMdd);

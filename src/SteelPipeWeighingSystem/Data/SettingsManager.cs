@@ -30,8 +30,8 @@ namespace SteelPipeWeighingSystem.Data
         public SystemSettings Load()
         {
             SystemSettings loaded = null;
-            // Any read or parse error leaves loaded null, so an unreadable file is overwritten
-            // with defaults below.
+            // Any read or parse error leaves loaded null, so defaults are used below; only a
+            // missing file is written with them, an unreadable one is left for the user to mend.
             try
             {
                 if (File.Exists(_path))
@@ -49,7 +49,7 @@ namespace SteelPipeWeighingSystem.Data
             if (loaded == null)
             {
                 // 首次运行：写出一份默认 settings.json，方便客户直接编辑
-                Save(defaults);
+                if (!File.Exists(_path)) Save(defaults);
                 return defaults;
             }
 

@@ -151,7 +151,7 @@ namespace SteelPipeWeighingSystem.Services
             if (langCode.Length > 0 && prefix.IndexOf("query.aspx", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 // 当 URL 前缀包含 query.aspx 时，按语言动态拼接 URL
-                prefix = prefix.Replace("query.aspx", $"query_{langCode}.aspx");
+                prefix = prefix.Replace("query.aspx", $"query_{langCode}.aspx", StringComparison.OrdinalIgnoreCase);
             }
             // The prefix is only added in lookup mode 1, when it is non-empty and does not contain
             // "example.com".
@@ -163,7 +163,7 @@ namespace SteelPipeWeighingSystem.Services
             {
                 return content; // BuildQrLookupUrl 已经是完整 URL
             }
-            return addPrefix ? (prefix + content) : content;
+            return addPrefix ? (prefix + Uri.EscapeDataString(content)) : content;
         }
     }
 }

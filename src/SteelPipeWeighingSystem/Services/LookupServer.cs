@@ -425,13 +425,13 @@ namespace SteelPipeWeighingSystem.Services
                 // 多语言：query.aspx → query_{语言代码}.aspx
                 if (langCode.Length > 0 && prefix.IndexOf("query.aspx", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    prefix = prefix.Replace("query.aspx", "query_" + langCode + ".aspx");
+                    prefix = prefix.Replace("query.aspx", "query_" + langCode + ".aspx", StringComparison.OrdinalIgnoreCase);
                 }
                 // 只有在确实填写了 URL 前缀时才使用（排除示例地址 example.com）
                 if (prefix.Length > 0 && prefix.IndexOf("example.com", StringComparison.OrdinalIgnoreCase) < 0)
-                    return prefix + code;
+                    return prefix + Uri.EscapeDataString(code);
             }
-            return "http://" + GetLocalIp() + ":" + settings.LookupPort + "/q?c=" + code;
+            return "http://" + GetLocalIp() + ":" + settings.LookupPort + "/q?c=" + Uri.EscapeDataString(code);
         }
     }
 }

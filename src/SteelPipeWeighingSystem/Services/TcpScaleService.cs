@@ -252,10 +252,12 @@ namespace SteelPipeWeighingSystem.Services
         private async Task ReadLoop()
         {
             byte[] readBuf = new byte[4096];
+            // This connection's token source: a later Open replaces the field with a new one.
+            var cts = cancellationTokenSource;
 
             // The loop ends on cancellation, on a zero-byte read (peer closed), on IOException, or
             // on any other error.
-            while (!cancellationTokenSource.IsCancellationRequested)
+            while (!cts.IsCancellationRequested)
             {
                 try
                 {
@@ -263,7 +265,7 @@ namespace SteelPipeWeighingSystem.Services
                     if (stream == null || tcpClient == null || !tcpClient.Connected)
                         break;
 
-                    int bytesRead = await stream.ReadAsync(readBuf, 0, readBuf.Length, cancellationTokenSource.Token);
+                    int bytesRead = await stream.ReadAsync(readBuf, 0, readBuf.Length, cts.Token);
                     if (bytesRead <= 0)
                         break;
 
@@ -284,7 +286,7 @@ namespace SteelPipeWeighingSystem.Services
             // After a Close, both were already done.
             _isReading = false;
             // 只在不是手动关闭时才标记断开（手动关闭时Close()已发事件）
-            if (!cancellationTokenSource.IsCancellationRequested)
+            if (!cts.IsCancellationRequested)
             {
                 try
                 {

@@ -23,14 +23,15 @@ namespace SteelPipeWeighingSystem.Services
         /// </summary>
         public static string Serialize(LabelTemplate template)
         {
-            // This modifies the passed template: ImageData on every image field with a path is
-            // overwritten. A missing or unreadable file sets it to "".
+            // This modifies the passed template: ImageData on every image field with a readable
+            // file at its path is overwritten. A missing or unreadable file keeps the saved data.
             foreach (var field in template.Fields)
             {
                 // 图片字段：读取文件转为Base64存入ImageData
                 if (field.FieldType == LabelFieldType.Image && !string.IsNullOrEmpty(field.ImagePath))
                 {
-                    field.ImageData = LoadImageAsBase64(field.ImagePath);
+                    string data = LoadImageAsBase64(field.ImagePath);
+                    if (data.Length > 0) field.ImageData = data;
                 }
             }
             return JsonSerializer.Serialize(template, _options);

@@ -333,6 +333,7 @@ public partial class SettingsPage : UserControl
 
         var channels = _settings.GetEffectiveScaleChannels();
         int newNum = channels.Count + 1;
+        while (channels.Any(c => c.Name == $"称重仪表{newNum}")) newNum++;
         var ch = new ScaleChannel
         {
             Name = $"称重仪表{newNum}",
@@ -596,7 +597,10 @@ public partial class SettingsPage : UserControl
             LogService.Log("设置", "清空操作日志", "成功");
             BtnQueryLogs_Click(null, new RoutedEventArgs());
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, LanguageManager.Instance.GetString("Common_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     // 数据库连接测试

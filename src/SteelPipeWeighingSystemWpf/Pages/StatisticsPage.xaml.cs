@@ -50,7 +50,7 @@ public partial class StatisticsPage : UserControl
         {
             var a = _pickerFrom.SelectedDate ?? today;
             var b = _pickerTo.SelectedDate ?? today;
-            return (a <= b ? a : b, b);
+            return a <= b ? (a, b) : (b, a);
         }
         return (today, today);
     }
@@ -140,7 +140,7 @@ public partial class StatisticsPage : UserControl
             // When the total weight is zero, Percent is left as it was and every bar width comes
             // out as 0.
             if (sumW > 0)
-                foreach (var it in chartItems)
+                foreach (var it in chartItems.Union(_stats))
                     it.Percent = (double)(it.TotalWeight / sumW);
 
             double maxPercent = 0;
@@ -162,8 +162,8 @@ public partial class StatisticsPage : UserControl
             _spChart.ItemsSource = chartItems;
             _txtChartEmpty.Visibility = chartItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-            // The first TopN chart items are the same objects held in _stats, so the Percent set
-            // above is also what the grid and the CSV show.
+            // Percent was set above on every group in _stats as well as on the merged chart item, so
+            // the grid and the CSV show it for groups past the first TopN too.
             _grid.ItemsSource = _stats;
             _txtGridEmpty.Visibility = _stats.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }

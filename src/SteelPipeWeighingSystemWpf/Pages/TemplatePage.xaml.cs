@@ -239,11 +239,13 @@ namespace SteelPipeWeighingSystemWpf.Pages
                     System.Windows.MessageBox.Show(LanguageManager.Instance.GetString("Msg_TplParseFail"), LanguageManager.Instance.GetString("Common_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
-                // The loaded template replaces the current one outright. The selection is cleared
-                // before Reload rebuilds the canvas.
+                // The loaded template replaces the current one outright. The selection and the
+                // undo history are cleared before Reload rebuilds the canvas.
                 _template = loaded;
                 _selectedField = null;
                 _multiSelection.Clear();
+                _undoStack.Clear();
+                _redoStack.Clear();
                 Reload();
                 StatusText.Text = LanguageManager.Instance.F("Fmt_TplLoaded", _template.Name);
             }
@@ -264,6 +266,8 @@ namespace SteelPipeWeighingSystemWpf.Pages
                   };
             _selectedField = null;
             _multiSelection.Clear();
+            _undoStack.Clear();
+            _redoStack.Clear();
             Reload();
         }
 

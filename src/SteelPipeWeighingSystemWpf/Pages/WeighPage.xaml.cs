@@ -527,6 +527,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
                 FreshBatchAndSerial();
                 MessageBox.Show(L.F("Fmt_RecordSaved", newId), L.GetString("Msg_SaveOk"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
+            else MessageBox.Show(L.F("Fmt_SaveFail", "trace.log"), L.GetString("Common_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         private int SaveCurrentRecord(decimal? weight = null, string scaleNo = null)

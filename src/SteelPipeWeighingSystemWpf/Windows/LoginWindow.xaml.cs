@@ -241,7 +241,8 @@ namespace SteelPipeWeighingSystemWpf.Windows
 
         private void PasswordBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            // The button is disabled while a successful login finishes, so Enter waits as well.
+            if (e.Key == Key.Enter && LoginButton.IsEnabled)
                 LoginAsync();
         }
 
@@ -432,6 +433,7 @@ namespace SteelPipeWeighingSystemWpf.Windows
                 _loadingCharIndex++;
                 LoadingText.Text = _loadingText.Substring(0, _loadingCharIndex);
             }
+            else _loadingTimer.Stop();
         }
 
         private void ForgotPassword_Click(object sender, RoutedEventArgs e)
