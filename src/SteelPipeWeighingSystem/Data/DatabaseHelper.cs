@@ -306,7 +306,7 @@ CREATE TABLE IF NOT EXISTS ScaleNumbering (
             using (IDbConnection conn = GetConnection())
             {
                 conn.Open();
-                string[] created =
+                string[] createTableSqls =
                 {
                     "IF NOT EXISTS (SELECT 1 FROM sys.tables WHERE name='SteelPipeRecords') CREATE TABLE SteelPipeRecords (\n" +
                         "    Id INT PRIMARY KEY, ProductName NVARCHAR(200) NOT NULL DEFAULT '', Specification NVARCHAR(200) NOT NULL DEFAULT '',\n" +
@@ -338,7 +338,7 @@ CREATE TABLE IF NOT EXISTS ScaleNumbering (
                     "IF NOT EXISTS (SELECT 1 FROM sys.tables WHERE name='ScaleNumbering') CREATE TABLE ScaleNumbering (\n" +
                         "    NumDate NVARCHAR(8) PRIMARY KEY, BatchSeq INT NOT NULL DEFAULT 0, SerialSeq INT NOT NULL DEFAULT 0)"
                 };
-                foreach (string sql in created)
+                foreach (string sql in createTableSqls)
                 {
                     using (IDbCommand cmd = conn.CreateCommand())
                     {
@@ -544,7 +544,7 @@ WHERE Id=@Id";
         }
 
         /// <summary>取当天批次号末4位的最大值</summary>
-        public int GetNextBatchSequence(string yyyyMMdd)
+        public int GetMaxBatchSequence(string yyyyMMdd)
         {
             try
             {

@@ -29,19 +29,19 @@ namespace SteelPipeWeighingSystem.Models
             // A null Dn is treated as empty. ASCII x/X become ×, so "25x3" turns into "25×3" and
             // then counts as containing ×, which leaves OD out.
             var dn = (Dn ?? "").Trim().Replace('x', '×').Replace('X', '×');
-            var parts1 = new List<string>();
-            if (dn.Length > 0) parts1.Add(dn);
+            var sizeParts = new List<string>();
+            if (dn.Length > 0) sizeParts.Add(dn);
             // Example: Dn "1/4", Od 11.11, wall 2.5, length 25 gives "1/4/OD11.11×2.5×25mm".
-            if (Od > 0 && !dn.Contains('×')) parts1.Add("OD" + FormatD(Od));
+            if (Od > 0 && !dn.Contains('×')) sizeParts.Add("OD" + FormatD(Od));
 
-            var parts2 = new List<string>();
-            if (WallThickness > 0) parts2.Add(FormatD(WallThickness));
-            if (Length > 0) parts2.Add(FormatD(Length) + "mm");
+            var wallLengthParts = new List<string>();
+            if (WallThickness > 0) wallLengthParts.Add(FormatD(WallThickness));
+            if (Length > 0) wallLengthParts.Add(FormatD(Length) + "mm");
 
-            var body = string.Join("/", parts1);
+            var body = string.Join("/", sizeParts);
             // With no Dn and no Od the text starts with ×, e.g. "×3×6000mm".
-            if (parts2.Count > 0)
-                body = body + "×" + string.Join("×", parts2);
+            if (wallLengthParts.Count > 0)
+                body = body + "×" + string.Join("×", wallLengthParts);
 
             return body;
         }

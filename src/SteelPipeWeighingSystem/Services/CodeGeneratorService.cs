@@ -123,11 +123,11 @@ namespace SteelPipeWeighingSystem.Services
             }
 
             // 只保留 ASCII 字符
-            string digits = new(source.Where(char.IsAscii).ToArray());
-            if (string.IsNullOrWhiteSpace(digits))
-                digits = record?.BatchNo ?? "0";
+            string asciiText = new(source.Where(char.IsAscii).ToArray());
+            if (string.IsNullOrWhiteSpace(asciiText))
+                asciiText = record?.BatchNo ?? "0";
 
-            return digits;
+            return asciiText;
         }
 
         /// <summary>根据设置生成二维码内容</summary>
