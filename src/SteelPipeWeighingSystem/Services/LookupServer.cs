@@ -319,17 +319,14 @@ namespace SteelPipeWeighingSystem.Services
                 ("称重时间", rec.CreateTime.ToString("yyyy-MM-dd HH:mm:ss")),
             };
 
-            // inner is the same builder as branding, so the record table is appended below the
-            // logo and title block.
-            var inner = branding;
-            inner.Append($"<p style=\"text-align:center;color:#64748B;margin:0 0 14px;\">查询编号：{H(code)}</p>");
-            inner.Append("<table>");
+            branding.Append($"<p style=\"text-align:center;color:#64748B;margin:0 0 14px;\">查询编号：{H(code)}</p>");
+            branding.Append("<table>");
             foreach (var (label, value) in rows)
-                inner.Append($"<tr><td>{H(label)}</td><td>{H(value ?? "-")}</td></tr>");
-            inner.Append("</table>");
-            inner.Append(footer);
+                branding.Append($"<tr><td>{H(label)}</td><td>{H(value ?? "-")}</td></tr>");
+            branding.Append("</table>");
+            branding.Append(footer);
 
-            return Wrap("称重记录", inner.ToString());
+            return Wrap("称重记录", branding.ToString());
         }
 
         private static string Wrap(string title, string body)
