@@ -42,16 +42,16 @@ public partial class SettingsPage : UserControl
         if (_isAdmin) return;
 
         // 按钮（删除/清除/检测/测试/刷新等写动作）一律禁用
-        foreach (var b in FindVisualChildren<Button>(this))
+        foreach (var b in FindLogicalChildren<Button>(this))
             b.IsEnabled = false;
         // 输入框只读、下拉禁用以防编辑
-        foreach (var tb in FindVisualChildren<TextBox>(this))
+        foreach (var tb in FindLogicalChildren<TextBox>(this))
             tb.IsReadOnly = true;
-        foreach (var cb in FindVisualChildren<ComboBox>(this))
+        foreach (var cb in FindLogicalChildren<ComboBox>(this))
             cb.IsEnabled = false;
-        foreach (var rb in FindVisualChildren<RadioButton>(this))
+        foreach (var rb in FindLogicalChildren<RadioButton>(this))
             rb.IsEnabled = false;
-        foreach (var chk in FindVisualChildren<CheckBox>(this))
+        foreach (var chk in FindLogicalChildren<CheckBox>(this))
             chk.IsEnabled = false;
         // 通道列表仅查看（禁用增删改序）
         ScaleChannelsList.IsEnabled = false;
@@ -61,13 +61,13 @@ public partial class SettingsPage : UserControl
     /// 递归列出 parent 下所有 T 类型的控件。页面在构造时还未显示，视觉树尚空，
     /// 未选中选项卡的内容也不在视觉树里，所以沿逻辑树（XAML 中声明的控件）查找。
     /// </summary>
-    private static IEnumerable<T> FindVisualChildren<T>(DependencyObject parent) where T : DependencyObject
+    private static IEnumerable<T> FindLogicalChildren<T>(DependencyObject parent) where T : DependencyObject
     {
         foreach (var child in LogicalTreeHelper.GetChildren(parent))
         {
             if (child is not DependencyObject d) continue;
             if (d is T t) yield return t;
-            foreach (var c in FindVisualChildren<T>(d)) yield return c;
+            foreach (var c in FindLogicalChildren<T>(d)) yield return c;
         }
     }
 

@@ -67,7 +67,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
         /// key. The dictionary ignores case, so names differing only in case share one state.
         /// GetState uses the same map.
         /// </summary>
-        private FlowState Rt
+        private FlowState CurrentState
         {
             get
             {
@@ -567,7 +567,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
             // 自动打印防重：同一重量 8 秒内只触发一次，重复时静默跳过
             if (isAuto && _currentWeight > decimal.Zero)
             {
-                var fs = Rt;
+                var fs = CurrentState;
                 DateTime now = DateTime.Now;
                 if (fs.LastAutoPrintWeight > decimal.Zero
                     && Math.Abs(_currentWeight - fs.LastAutoPrintWeight) < WeightEpsilon
@@ -593,9 +593,9 @@ namespace SteelPipeWeighingSystemWpf.Pages
             // If this channel has an auto-saved record that has not changed since, that record is
             // printed instead of inserting a second one. If it can no longer be read, a fresh
             // record is built from the form.
-            if (Rt.LastAutoSaveRecordId > 0)
+            if (CurrentState.LastAutoSaveRecordId > 0)
             {
-                record = _db.GetRecordById(Rt.LastAutoSaveRecordId)
+                record = _db.GetRecordById(CurrentState.LastAutoSaveRecordId)
                          ?? CreateRecord();
             }
             else
@@ -606,13 +606,13 @@ namespace SteelPipeWeighingSystemWpf.Pages
             if (printer.Print(_settings.PrintCopies))
             {
                 // The bound id is marked printed and cleared, so the next print does not reuse it.
-                if (Rt.LastAutoSaveRecordId > 0)
+                if (CurrentState.LastAutoSaveRecordId > 0)
                 {
-                    int prodId = Rt.LastAutoSaveRecordId;
-                    _db.MarkRecordPrinted(prodId);
-                    Rt.LastAutoSaveRecordId = 0;
-                    LogService.LogPrint(prodId, _settings.PrintCopies);
-                    SetStatus(L.F("Fmt_AutoRecordSaved", prodId), true);
+                    int recordId = CurrentState.LastAutoSaveRecordId;
+                    _db.MarkRecordPrinted(recordId);
+                    CurrentState.LastAutoSaveRecordId = 0;
+                    LogService.LogPrint(recordId, _settings.PrintCopies);
+                    SetStatus(L.F("Fmt_AutoRecordSaved", recordId), true);
                 }
                 else
                 {
@@ -641,18 +641,18 @@ namespace SteelPipeWeighingSystemWpf.Pages
         {
             var channels = _settings.GetEffectiveScaleChannels();
             // 已保存的当前通道不存在或未启用时，退到第一个通道
-            string rk = "";
+            string channelName = "";
             // A saved channel counts only if it exists and is enabled. Otherwise the first channel
             // is used and written to the in-memory settings without saving. With no channels, the
             // name stays "".
             if (!string.IsNullOrEmpty(_settings.CurrentScaleChannel) && channels.Any(c => IsCurrentChannel(c)))
-                rk = _settings.CurrentScaleChannel;
+                channelName = _settings.CurrentScaleChannel;
             else if (channels.Count > 0)
             {
-                rk = channels[0].Name;
-                _settings.CurrentScaleChannel = rk;
+                channelName = channels[0].Name;
+                _settings.CurrentScaleChannel = channelName;
             }
-            _currentScaleChannelName = rk;
+            _currentScaleChannelName = channelName;
         }
 
         private void OnConnectClick(object s, RoutedEventArgs e)
@@ -1100,7 +1100,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
         private void OnFieldTextChanged(object s, TextChangedEventArgs e)
         {
             RefreshPreview();
-            if (s == (object)CmbQuantity)
+            if (s == CmbQuantity)
             {
                 if (int.TryParse(GetText(CmbQuantity), out int qty) && qty >= 1 && qty != _settings.LastQuantity)
                 {

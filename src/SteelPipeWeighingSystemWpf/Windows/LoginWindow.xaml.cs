@@ -236,17 +236,17 @@ namespace SteelPipeWeighingSystemWpf.Windows
 
         private void LoginButton_Click(object sender, RoutedEventArgs e)
         {
-            LoginAsync();
+            Login();
         }
 
         private void PasswordBox_KeyDown(object sender, KeyEventArgs e)
         {
             // The button is disabled while a successful login finishes, so Enter waits as well.
             if (e.Key == Key.Enter && LoginButton.IsEnabled)
-                LoginAsync();
+                Login();
         }
 
-        private void LoginAsync()
+        private void Login()
         {
             string username = UsernameBox.Text.Trim();
             string password = PasswordBox.Password;
@@ -306,7 +306,7 @@ namespace SteelPipeWeighingSystemWpf.Windows
             ErrorText.Visibility = Visibility.Visible;
         }
 
-        // 显示加载动画（登录成功后由 LoginAsync 调用）
+        // 显示加载动画（登录成功后由 Login 调用）
         public void ShowLoading()
         {
             LoadingOverlay.Visibility = Visibility.Visible;
@@ -340,21 +340,21 @@ namespace SteelPipeWeighingSystemWpf.Windows
             int orbitCount = 10;
             double orbitSpan = 54.0;
             double orbitStart = -12.0;
-            double orbitR = 150;
+            double orbitCenter = 150;
             var rng = new Random();
 
-            for (int pi = 0; pi < orbitCount; pi++)
+            for (int i = 0; i < orbitCount; i++)
             {
-                double baseAngle = (orbitStart + (orbitSpan / (orbitCount - 1)) * pi) * Math.PI / 180.0;
-                double radial = 131 + (pi % 3) * 2.5;
-                double cx = orbitR + radial * Math.Sin(baseAngle);
-                double cy = orbitR - radial * Math.Cos(baseAngle);
+                double baseAngle = (orbitStart + (orbitSpan / (orbitCount - 1)) * i) * Math.PI / 180.0;
+                double radial = 131 + (i % 3) * 2.5;
+                double cx = orbitCenter + radial * Math.Sin(baseAngle);
+                double cy = orbitCenter - radial * Math.Cos(baseAngle);
                 double dir = rng.Next(2) == 0 ? -1 : 1;
 
                 // 渐变
                 var dotGrad = new RadialGradientBrush();
-                dotGrad.GradientStops.Add(new GradientStop(pi % 3 == 0 ? Color.FromRgb(255, 255, 255) :
-                                                            pi % 3 == 1 ? Color.FromRgb(201, 244, 255) :
+                dotGrad.GradientStops.Add(new GradientStop(i % 3 == 0 ? Color.FromRgb(255, 255, 255) :
+                                                            i % 3 == 1 ? Color.FromRgb(201, 244, 255) :
                                                                           Color.FromRgb(255, 232, 216), 0.0));
                 dotGrad.GradientStops.Add(new GradientStop(Color.FromArgb(192, 159, 233, 255), 0.75));
                 dotGrad.GradientStops.Add(new GradientStop(Color.FromArgb(0, 159, 233, 255), 1.0));
@@ -364,16 +364,16 @@ namespace SteelPipeWeighingSystemWpf.Windows
                 Canvas.SetTop(dot, cy - 2);
 
                 // 颜色循环
-                var cb = new ColorAnimation(Color.FromRgb(159, 233, 255), Color.FromRgb(180, 77, 255), TimeSpan.FromMilliseconds(1100 + (pi % 3) * 300))
-                { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, BeginTime = TimeSpan.FromMilliseconds(pi * 130) };
-                ((GradientStop)dotGrad.GradientStops[1]).BeginAnimation(GradientStop.ColorProperty, cb);
+                var cb = new ColorAnimation(Color.FromRgb(159, 233, 255), Color.FromRgb(180, 77, 255), TimeSpan.FromMilliseconds(1100 + (i % 3) * 300))
+                { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, BeginTime = TimeSpan.FromMilliseconds(i * 130) };
+                dotGrad.GradientStops[1].BeginAnimation(GradientStop.ColorProperty, cb);
 
                 // 微移
                 double off = 5.0 * dir;
                 var ofs = new TranslateTransform(0, 0);
                 dot.RenderTransform = ofs;
                 var offDur = TimeSpan.FromMilliseconds(500);
-                var offBegin = TimeSpan.FromMilliseconds(pi * 50);
+                var offBegin = TimeSpan.FromMilliseconds(i * 50);
                 ofs.BeginAnimation(TranslateTransform.XProperty,
                     new DoubleAnimation(0, off * Math.Cos(baseAngle), offDur)
                     { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, BeginTime = offBegin });
@@ -382,7 +382,7 @@ namespace SteelPipeWeighingSystemWpf.Windows
                     { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever, BeginTime = offBegin });
 
                 LoadingCanvas.Children.Add(dot);
-                AddOrbitGlow(LoadingCanvas, baseAngle, radial, 180.0, 3.0, 0.08, 0.55, TimeSpan.FromMilliseconds(800 + (pi % 4) * 240), TimeSpan.FromMilliseconds(pi * 210));
+                AddOrbitGlow(LoadingCanvas, baseAngle, radial, 180.0, 3.0, 0.08, 0.55, TimeSpan.FromMilliseconds(800 + (i % 4) * 240), TimeSpan.FromMilliseconds(i * 210));
             }
 
             // 主光点（渐变亮，颜色循环闪烁）
@@ -398,15 +398,15 @@ namespace SteelPipeWeighingSystemWpf.Windows
 
             var starCb = new ColorAnimation(Color.FromRgb(159, 233, 255), Color.FromRgb(180, 77, 255), TimeSpan.FromMilliseconds(1400))
             { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever };
-            ((GradientStop)starGrad.GradientStops[1]).BeginAnimation(GradientStop.ColorProperty, starCb);
+            starGrad.GradientStops[1].BeginAnimation(GradientStop.ColorProperty, starCb);
 
             AddOrbitGlow(LoadingCanvas, 0.0, 131, 180.0, 3.0, 0.10, 0.6, TimeSpan.FromMilliseconds(1040), TimeSpan.Zero);
         }
 
         private static void AddOrbitGlow(Canvas canvas, double angleRad, double radial, double angleDeg, double strokeThickness, double opMin, double opMax, TimeSpan opDur, TimeSpan beginTime)
         {
-            double orbitR = 150 + radial * Math.Sin(angleRad);
-            double orbitCy = 150 - radial * Math.Cos(angleRad);
+            double startX = 150 + radial * Math.Sin(angleRad);
+            double startY = 150 - radial * Math.Cos(angleRad);
             double endRad = angleRad - angleDeg * Math.PI / 180.0;
             double endX = 150 + radial * Math.Sin(endRad);
             double endY = 150 - radial * Math.Cos(endRad);
@@ -417,7 +417,7 @@ namespace SteelPipeWeighingSystemWpf.Windows
                 StrokeThickness = strokeThickness,
                 StrokeStartLineCap = PenLineCap.Round,
                 StrokeEndLineCap = PenLineCap.Round,
-                Data = Geometry.Parse($"M {orbitR:F1},{orbitCy:F1} A {radial:F1},{radial:F1} 0 {large} 0 {endX:F1},{endY:F1}"),
+                Data = Geometry.Parse($"M {startX:F1},{startY:F1} A {radial:F1},{radial:F1} 0 {large} 0 {endX:F1},{endY:F1}"),
                 Stroke = new LinearGradientBrush(Color.FromArgb(204, 159, 233, 255), Colors.Transparent, 90)
             };
             path.BeginAnimation(OpacityProperty,
