@@ -972,7 +972,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
                         field.X = (float)System.Math.Round((anchor.X + (anchor.Width - field.Width) / 2d) * 2) / 2f;
                         break;
                     case "right":
-                        field.X = (float)System.Math.Round((double)((anchor.X + anchor.Width - field.Width) * 2)) / 2f;
+                        field.X = (float)System.Math.Round((anchor.X + anchor.Width - field.Width) * 2) / 2f;
                         break;
                     case "top":
                         field.Y = anchor.Y;
@@ -981,7 +981,7 @@ namespace SteelPipeWeighingSystemWpf.Pages
                         field.Y = (float)System.Math.Round((anchor.Y + (anchor.Height - field.Height) / 2d) * 2) / 2f;
                         break;
                     case "bottom":
-                        field.Y = (float)System.Math.Round((double)((anchor.Y + anchor.Height - field.Height) * 2)) / 2f;
+                        field.Y = (float)System.Math.Round((anchor.Y + anchor.Height - field.Height) * 2) / 2f;
                         break;
                 }
             }

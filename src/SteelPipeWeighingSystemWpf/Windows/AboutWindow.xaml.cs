@@ -1,7 +1,6 @@
 namespace SteelPipeWeighingSystemWpf.Windows
 {
     using System;
-    using System.CodeDom.Compiler;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Media;

@@ -1,7 +1,6 @@
 namespace SteelPipeWeighingSystemWpf.Windows
 {
     using System;
-    using System.CodeDom.Compiler;
     using System.Text;
     using System.Windows;
     using System.Windows.Controls;

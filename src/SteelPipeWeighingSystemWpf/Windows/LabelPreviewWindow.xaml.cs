@@ -1,7 +1,6 @@
 namespace SteelPipeWeighingSystemWpf.Windows
 {
     using System;
-    using System.CodeDom.Compiler;
     using System.Linq;
     using System.Drawing;
     using System.Windows;
@@ -34,14 +33,14 @@ namespace SteelPipeWeighingSystemWpf.Windows
                 // 按比例缩放窗口，图片同比缩小以保持完整性
                 double scale = Math.Min(maxW / contentW, maxH / contentH);
                 // The width never drops below 420, but the scaled height has no minimum.
-                Width  = Math.Max(420, (double)contentW * scale);
-                Height = (double)contentH * scale;
+                Width  = Math.Max(420, contentW * scale);
+                Height = contentH * scale;
                 PreviewImage.Stretch = Stretch.Uniform;
             }
             else
             {
-                Width  = Math.Max(420, (double)contentW);
-                Height = Math.Max(320, (double)contentH);
+                Width  = Math.Max(420, contentW);
+                Height = Math.Max(320, contentH);
                 PreviewImage.Stretch = Stretch.None;
             }
 
